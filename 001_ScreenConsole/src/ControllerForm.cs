@@ -57,7 +57,8 @@ namespace ScreenConsole
         private CoreWebView2Environment environment;
         private ProjectState state;
         private string projectPath;
-        private string followTargetSceneId;
+        private SceneFollow pendingFollow;
+        private TransitionSettings liveTransition;
         private string updatedAt;
         private bool ready;
         private bool blackout;
@@ -92,7 +93,7 @@ namespace ScreenConsole
                 delegate { return BuildStatus(); },
                 delegate { return state; },
                 HandleCommand,
-                delegate { return new { type = "host-init", state = state, screens = DescribeScreens(), outputs = OutputIds() }; },
+                delegate { return new { type = "host-init", state = state, transition = LiveTransition(), screens = DescribeScreens(), outputs = OutputIds() }; },
                 HandleMessage);
             server.Start();
             tray = new TrayController(ShowMainWindow, OpenOutputs, CloseOutputs, ExitApplication,
@@ -168,6 +169,7 @@ namespace ScreenConsole
         {
             state = ProjectFileManager.Load(path);
             projectPath = ProjectFileManager.NormalizePath(path, true);
+            followTimer.Stop();
             ProjectFileManager.TouchRecent(projectPath);
             Changed(true);
         }
@@ -235,6 +237,11 @@ namespace ScreenConsole
             {
                 case "update-state":
                     if (request.state == null) throw new InvalidDataException("缺少工程状态。");
+                    // What is live and previewed changes only through its own commands, so an edit
+                    // made on an older state never undoes a go-live made meanwhile.
+                    request.state.currentSceneId = state.currentSceneId;
+                    request.state.programMediaId = state.programMediaId;
+                    request.state.previewMediaId = state.previewMediaId;
                     state = JsonUtil.Normalize(request.state);
                     Changed(true);
                     return new { ok = true, state = state };
@@ -274,6 +281,7 @@ namespace ScreenConsole
                     Changed(false);
                     return new { ok = true };
                 case "pause-outputs":
+                    if (outputPaused != request.value) HoldLivePlayback(request.value);
                     outputPaused = request.value;
                     Changed(false);
                     return new { ok = true };
@@ -354,19 +362,25 @@ namespace ScreenConsole
             return JsonUtil.Serialize(new { ok = true, accepted = accepted });
         }
 
-        private void GoLive(string sceneId)
+        /// <summary>
+        /// A go-live by hand or by key changes the outputs with the project transition; a follow-up
+        /// hands in its own.
+        /// </summary>
+        private void GoLive(string sceneId, TransitionSettings transition = null)
         {
             SceneCue scene = state.scenes.Find(delegate(SceneCue candidate) { return candidate != null && candidate.id == sceneId; });
             if (scene == null) throw new InvalidOperationException("找不到场景。");
             state.currentSceneId = scene.id;
             if (!String.IsNullOrWhiteSpace(scene.mediaId)) state.programMediaId = scene.mediaId;
+            liveTransition = transition;
             followTimer.Stop();
+            pendingFollow = scene.follow;
             if (scene.follow != null)
             {
-                followTargetSceneId = scene.follow.targetSceneId;
                 followTimer.Interval = scene.follow.delayMs;
                 followTimer.Start();
             }
+            StartLivePlayback();
             Changed(true);
         }
 
@@ -379,6 +393,8 @@ namespace ScreenConsole
             followTimer.Stop();
             state.programMediaId = mediaId;
             state.currentSceneId = null;
+            liveTransition = null;
+            StartLivePlayback();
             Changed(true);
         }
 
@@ -390,7 +406,7 @@ namespace ScreenConsole
             followTimer.Stop();
             try
             {
-                GoLive(followTargetSceneId);
+                GoLive(pendingFollow.targetSceneId, new TransitionSettings { kind = pendingFollow.transition, durationMs = pendingFollow.transitionMs });
             }
             catch (InvalidOperationException)
             {
@@ -400,7 +416,67 @@ namespace ScreenConsole
         private List<OutputLayoutState> LiveLayouts()
         {
             SceneCue live = state.scenes.Find(delegate(SceneCue candidate) { return candidate != null && candidate.id == state.currentSceneId; });
-            return live != null && live.outputLayouts != null ? live.outputLayouts : state.outputLayouts;
+            // A scene's own layouts count only when it has some, the same rule the output page uses.
+            return live != null && live.outputLayouts != null && live.outputLayouts.Count > 0 ? live.outputLayouts : state.outputLayouts;
+        }
+
+        private IEnumerable<ZoneLayerState> LiveLayers()
+        {
+            return LiveLayouts().SelectMany(layout => layout.zoneLayers).Where(zone => zone != null).SelectMany(zone => zone).Where(layer => layer != null);
+        }
+
+        private MediaItem LiveProgram()
+        {
+            return state.library.Find(delegate(MediaItem item) { return item != null && item.id == state.programMediaId; });
+        }
+
+        private TransitionSettings LiveTransition()
+        {
+            return liveTransition ?? state.transition;
+        }
+
+        /// <summary>
+        /// What goes live starts its layers, and the program its media, on one stamp, so every
+        /// output and every sync group runs from the same moment; while paused they wait at their
+        /// start.
+        /// </summary>
+        private void StartLivePlayback()
+        {
+            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            foreach (ZoneLayerState layer in LiveLayers())
+            {
+                layer.playbackStartedAt = now;
+                layer.playbackOffsetSec = layer.startSec;
+                layer.playbackPaused = outputPaused;
+            }
+            MediaItem program = LiveProgram();
+            if (program == null) return;
+            program.playbackStartedAt = now;
+            program.playbackOffsetSec = 0;
+            program.playbackPaused = outputPaused;
+        }
+
+        /// <summary>
+        /// Pausing keeps each live playback at the position it reached; resuming starts it again
+        /// from there, so every output goes on from the same frame.
+        /// </summary>
+        private void HoldLivePlayback(bool pause)
+        {
+            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            foreach (ZoneLayerState layer in LiveLayers())
+            {
+                Hold(ref layer.playbackStartedAt, ref layer.playbackOffsetSec, ref layer.playbackPaused, pause, now);
+            }
+            MediaItem program = LiveProgram();
+            if (program != null) Hold(ref program.playbackStartedAt, ref program.playbackOffsetSec, ref program.playbackPaused, pause, now);
+        }
+
+        private static void Hold(ref long startedAt, ref double offsetSec, ref bool paused, bool pause, long now)
+        {
+            if (paused == pause) return;
+            if (pause && startedAt > 0) offsetSec += Math.Max(0, now - startedAt) / 1000.0;
+            if (!pause) startedAt = now;
+            paused = pause;
         }
 
         internal void OpenOutputs()
@@ -471,7 +547,7 @@ namespace ScreenConsole
 
         private string StateMessage()
         {
-            return JsonUtil.Serialize(new { type = "state", state = state, blackout = blackout, paused = outputPaused });
+            return JsonUtil.Serialize(new { type = "state", state = state, transition = LiveTransition(), blackout = blackout, paused = outputPaused });
         }
 
         private void UpdateTitle()
@@ -685,6 +761,9 @@ namespace ScreenConsole
             };
             Controls.Add(label);
             label.BringToFront();
+            // A view that failed is hidden: under Mono its paint stand-in validates nothing, so it
+            // would be repainted without end and starve the timers.
+            view.Visible = false;
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

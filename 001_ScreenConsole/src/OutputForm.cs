@@ -203,6 +203,9 @@ internal sealed class OutputForm : Form {
         Controls.Add(label);
         // The label covers the browser view; each failure adds another label on top.
         label.BringToFront();
+        // The failed view is hidden: under Mono its paint stand-in validates nothing, so it would be
+        // repainted without end and starve every timer of the console.
+        view.Visible = false;
     }
 
     private void OnKeyDown(object sender, KeyEventArgs args) {

@@ -88,6 +88,22 @@
     return true;
   }
 
+  // A layer (re)starts at its start time; every layer in its sync group, on any screen or scene,
+  // restarts with it on the same stamp, so they share one clock.
+  function restartLayer(state, layer, now, paused) {
+    var layouts = state.outputLayouts.concat.apply(state.outputLayouts, state.scenes.map(function (s) { return s.outputLayouts || []; }));
+    layouts.forEach(function (l) {
+      (l.zoneLayers || []).forEach(function (zone) {
+        (zone || []).forEach(function (y) {
+          if (y !== layer && !(layer.syncGroup && y.syncGroup === layer.syncGroup)) return;
+          y.playbackStartedAt = now;
+          y.playbackOffsetSec = y.startSec;
+          y.playbackPaused = paused;
+        });
+      });
+    });
+  }
+
   function parseNums(text) {
     return String(text).split(/[,，\s]+/).filter(Boolean).map(Number).filter(isFinite);
   }
@@ -100,7 +116,7 @@
 
   var api = { newId: newId, grid: grid, zoneCount: zoneCount, sceneForKey: sceneForKey, sceneFromMedia: sceneFromMedia,
     keepLayouts: keepLayouts, findLayout: findLayout, ensureLayout: ensureLayout, removeLayer: removeLayer,
-    joinAdd: joinAdd, parseNums: parseNums, parseZones: parseZones };
+    joinAdd: joinAdd, restartLayer: restartLayer, parseNums: parseNums, parseZones: parseZones };
   if (typeof module !== "undefined") { module.exports = api; return; }
 
   // ---- Page ----
@@ -176,9 +192,6 @@
       }, function (e) { msg("无法连接主程序：" + e.message, true); return { ok: false }; });
   }
   function save() {
-    // What is live is set by host commands and follow-up timers; an edit made on an older state
-    // must not undo that.
-    if (pending) ["currentSceneId", "programMediaId", "previewMediaId"].forEach(function (k) { S[k] = pending[k]; });
     return cmd({ action: "update-state", state: S });
   }
 
@@ -297,8 +310,8 @@
       })));
     if (m.path) out.push(h("div", { className: "note", textContent: m.path }));
     if (k === "text") out.push(f("文字", m, "text", "a"));
-    if (k === "text" || k === "color" || k === "widget") out.push(row(f(k === "color" ? "颜色" : "文字颜色", m, "color", "c"),
-      k !== "color" && f("背景", m, "background", "c")));
+    out.push(row((k === "text" || k === "color" || k === "widget") && f(k === "color" ? "颜色" : "文字颜色", m, "color", "c"),
+      f("背景", m, "background", "c")));
     if (k === "video") out.push(row(f("音量", m, "volume", "i"), f("循环", m, "loop", "b"), f("静音", m, "muted", "b")));
     if (k === "widget") out.push(widgetBox(m));
     if (k === "source") out.push(sourceBox(m));
@@ -417,7 +430,12 @@
         L.template === "custom" && [F("列", L, "columns", "i"), F("行", L, "rows", "i")]),
       row(F("列比例", { v: (L.columnRatios || []).join(",") }, "v", "t", function (v) { L.columnRatios = parseNums(v); }),
         F("行比例", { v: (L.rowRatios || []).join(",") }, "v", "t", function (v) { L.rowRatios = parseNums(v); })),
-      row(F("输出宽", L, "outputWidth", "i"), F("输出高", L, "outputHeight", "i"), h("small", { textContent: "0 = 屏幕大小" })),
+      // The host keeps a size only with both sides set, so the other side starts at the screen's.
+      row(F("输出宽", L, "outputWidth", "i", function () { L.outputHeight = L.outputHeight || sc.height; }),
+        F("输出高", L, "outputHeight", "i", function () { L.outputWidth = L.outputWidth || sc.width; }), h("small", { textContent: "0 = 屏幕大小" })),
+      // The host drops a merge of fewer than two zones, so the zones are given together.
+      row(F("合并区域", { v: L.mergedZoneIndices.map(function (x) { return x + 1; }).join(",") }, "v", "t", function (v) { L.mergedZoneIndices = parseZones(v); }),
+        h("small", { textContent: "如 4,5；合并为包含这些区域的矩形" })),
       zones,
       n < 2 ? h("div", { className: "note", textContent: "面板追逐需要至少两个区域" }) : box("面板追逐",
         F("启用", { v: !!(ch && ch.enabled) }, "v", "b", function (v) {
@@ -440,12 +458,12 @@
   function zoneBox(L, z, F, flag) {
     var pos = L.zonePositions[z] || (L.zonePositions[z] = { x: 0, y: 0 }), layers = L.zoneLayers[z] || [];
     return box("区域 " + (z + 1),
-      row(flag("合并", "mergedZoneIndices", z), flag("停用", "disabledZoneIndices", z), F("位置X", pos, "x", "n"), F("位置Y", pos, "y", "n")),
+      row(flag("停用", "disabledZoneIndices", z), F("位置X", pos, "x", "n"), F("位置Y", pos, "y", "n")),
       layers.map(function (ly, i) {
-        var t = ly.transform || (ly.transform = {});
+        var t = ly.transform || (ly.transform = {}), restart = function () { restartLayer(S, ly, Date.now(), !!status.outputPaused); };
         return h("div", { className: "layer" },
-          row("图层" + (i + 1), F("素材", ly, "mediaId", mediaOptions()), F("开始秒", ly, "startSec", "n"), F("结束秒", ly, "endSec", "n?"),
-            F("同步组", ly, "syncGroup", "t"), btn("删除", function () { removeLayer(L, z, i); save(); })),
+          row("图层" + (i + 1), F("素材", ly, "mediaId", mediaOptions()), F("开始秒", ly, "startSec", "n", restart), F("结束秒", ly, "endSec", "n?", restart),
+            F("同步组", ly, "syncGroup", "t", restart), btn("删除", function () { removeLayer(L, z, i); save(); })),
           row(F("适配", t, "fit", [["", "（素材）"]].concat(FITS)), F("缩放", t, "scale", "n?"), F("横向", t, "scaleX", "n?"), F("纵向", t, "scaleY", "n?"),
             F("偏移X", t, "offsetX", "n?"), F("偏移Y", t, "offsetY", "n?"), F("旋转", t, "rotation", "i?")),
           row(F("裁左", t, "cropLeft", "n?"), F("裁右", t, "cropRight", "n?"), F("裁上", t, "cropTop", "n?"), F("裁下", t, "cropBottom", "n?")));
@@ -454,8 +472,9 @@
         if (!sel) return msg("请先在媒体库选择素材", true);
         if (!findLayout(S, L.screenId)) S.outputLayouts.push(L);
         while (L.zoneLayers.length <= z) L.zoneLayers.push([]);
-        L.zoneLayers[z].push({ id: newId("layer", L.zoneLayers[z]), mediaId: sel, startSec: 0, endSec: null, syncGroup: "",
-          playbackStartedAt: 0, playbackOffsetSec: 0, playbackPaused: false, transform: {} });
+        var layer = { id: newId("layer", L.zoneLayers[z]), mediaId: sel, startSec: 0, endSec: null, syncGroup: "", transform: {} };
+        L.zoneLayers[z].push(layer);
+        restartLayer(S, layer, Date.now(), !!status.outputPaused);
         save();
       }));
   }

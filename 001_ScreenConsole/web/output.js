@@ -5,7 +5,7 @@
   var SCREEN = query.get("screen") || "", AUDIO = query.get("audio") === "1", TOKEN = query.get("captureToken") || "";
   var webview = window.chrome && window.chrome.webview;
   var stage = document.getElementById("stage");
-  var state = null, blackout = false, paused = false, pausedAt = 0, beat = null, lastUpdate = null;
+  var state = null, transition = null, blackout = false, paused = false, pausedAt = 0, beat = null, lastUpdate = null;
   var shown = null, ready = false, chaseStep = null;
 
   function post(message) { if (webview) webview.postMessage(message); }
@@ -40,7 +40,7 @@
     var L = live(), items = [];
     if (L.layout) L.layout.zoneLayers.forEach(function (z) { (z || []).forEach(function (l) { items.push(media(l.mediaId)); }); });
     var locked = !!(state.settings && state.settings.panelsLocked === true);
-    var key = JSON.stringify([L.layout, L.members, L.program, items, paused, locked]);
+    var key = JSON.stringify([L.layout, L.members, L.program, items, locked]);
     if (shown && shown.key === key) return;
     var programKey = (L.scene && L.scene.id) + "|" + (L.program && L.program.id);
     build(L, key, programKey, locked);
@@ -52,9 +52,8 @@
     var root = next.el;
     root.className = "scene" + (locked ? "" : " unlocked");
     function draw(box, item, transform, playback, slice) {
-      // A paused output hands the renderer a frozen playback at the pause moment.
-      if (paused) playback = { playbackPaused: true, playbackOffsetSec: SyncUtils.position(playback.playbackStartedAt, playback.playbackOffsetSec, playback.playbackPaused, pausedAt) };
-      next.handles.push(SourceRender.render(box, item, { audio: AUDIO, transform: transform, playback: playback, slice: slice }));
+      // Playback pauses through the host's stamps; the clock stops what runs by the time alone.
+      next.handles.push(SourceRender.render(box, item, { audio: AUDIO, transform: transform, playback: playback, slice: slice, clock: now }));
     }
     function cell(parent) { var d = document.createElement("div"); d.className = "layer"; parent.appendChild(d); return d; }
     var lay = L.layout;
@@ -65,6 +64,8 @@
       root.style.display = "grid";
       root.style.gridTemplateColumns = lay.columnRatios.map(function (r) { return r + "fr"; }).join(" ");
       root.style.gridTemplateRows = lay.rowRatios.map(function (r) { return r + "fr"; }).join(" ");
+      // A layout with an output size is drawn in that many pixels from the top-left.
+      if (lay.outputWidth > 0 && lay.outputHeight > 0) { root.style.width = lay.outputWidth + "px"; root.style.height = lay.outputHeight + "px"; }
       if (chase) { root.className += " tr-" + chase.transition; root.style.setProperty("--t", chase.transitionMs + "ms"); }
       for (var i = 0; i < count; i++) {
         if ((lay.disabledZoneIndices || []).indexOf(i) >= 0 || merged.indexOf(i) > 0) continue;
@@ -94,7 +95,7 @@
       }
     }
     stage.appendChild(root);
-    var old = shown, t = state.transition || {};
+    var old = shown, t = transition || state.transition || {};
     shown = next;
     tick();
     if (!old) return;
@@ -187,6 +188,7 @@
       return fetch("/api/host-init").then(function (r) { return r.json(); }).then(function (init) {
         lastUpdate = s.updatedAt;
         state = init.state;
+        transition = init.transition;
         apply();
       });
     }).catch(function () {});
@@ -197,7 +199,7 @@
   if (webview) {
     webview.addEventListener("message", function (e) {
       var m = e.data || {};
-      if (m.type === "state") { state = m.state; setFlags(m.blackout, m.paused); apply(); }
+      if (m.type === "state") { state = m.state; transition = m.transition; setFlags(m.blackout, m.paused); apply(); }
       // A paused output keeps its chase frozen, so beats are not taken then.
       else if (m.type === "panel-chase-beat" && !paused) beat = m;
     });

@@ -23,7 +23,11 @@
     container.innerHTML = "";
     var timers = [], stream = null, dead = false, video = null;
     var box = el("div", "sr", container);
-    box.style.background = item.kind === "color" ? item.color : item.background || "#000";
+    box.style.background = item.background || "#000";
+    // Seconds into the item by its stored playback, or since it was drawn when it has none.
+    var clock = options.clock || Date.now, pb = options.playback || item;
+    var started = pb.playbackStartedAt > 0 || pb.playbackPaused ? pb.playbackStartedAt : Date.now();
+    function position() { return root.SyncUtils.position(started, pb.playbackOffsetSec, pb.playbackPaused, clock()); }
     // A join slice: the whole item is laid out on a larger canvas so this box shows only its part.
     var area = box, slice = options.slice;
     if (slice) {
@@ -68,7 +72,8 @@
     function every(ms, fn) { fn(); timers.push(setInterval(fn, ms)); }
 
     var kind = item.kind, src = item.url || "/media/" + encodeURIComponent(item.id);
-    if (kind === "image") media("img", src);
+    if (kind === "color") look.style.background = item.color;
+    else if (kind === "image") media("img", src);
     else if (kind === "video") {
       video = media("video", src);
       video.loop = !!item.loop;
@@ -76,21 +81,15 @@
       // Sound only where the caller allows it (one output, never the preview).
       video.muted = item.muted || !options.audio;
       video.volume = Math.max(0, Math.min(1, item.volume / 100));
-      var pb = options.playback || item;
-      var timed = pb.playbackStartedAt > 0 || pb.playbackPaused;
       var sync = function () {
-        var pos = root.SyncUtils.position(pb.playbackStartedAt, pb.playbackOffsetSec, pb.playbackPaused, Date.now());
-        var d = video.duration;
+        var pos = position(), d = video.duration;
         if (d > 0) pos = item.loop ? pos % d : Math.min(pos, d);
         // Small drift is left alone; seeking on every tick would stutter.
         if (Math.abs(video.currentTime - pos) > (pb.playbackPaused ? 0.05 : 0.3)) video.currentTime = pos;
         if (pb.playbackPaused) video.pause();
         else if (video.paused && !video.ended) video.play().catch(function () {});
       };
-      video.addEventListener("loadedmetadata", function () {
-        if (timed) every(1000, sync);
-        else { video.currentTime = +pb.playbackOffsetSec || 0; video.play().catch(function () {}); }
-      });
+      video.addEventListener("loadedmetadata", function () { every(1000, sync); });
     } else if (kind === "text") textBox(item.text).className = "srt srm";
     else if (kind === "widget") widget();
     else if (kind === "source") source(item.sourceConfig || {});
@@ -99,13 +98,13 @@
       var w = item.widgetData || {}, type = item.widgetType || w.type;
       var d = textBox(""), title = el("div", null, d), main = el("div", "srm", d);
       title.textContent = w.title || "";
-      if (type === "clock") every(1000, function () { main.textContent = new Date().toLocaleTimeString("zh-CN", { hour12: false }); });
+      if (type === "clock") every(1000, function () { main.textContent = new Date(clock()).toLocaleTimeString("zh-CN", { hour12: false }); });
       else if (type === "weather") main.textContent = [w.city, w.temperature, w.condition].join(" ");
       else if (type === "countdown") {
         var start = /^\d+$/.test(w.startedAt) ? +w.startedAt : Date.parse(w.startedAt);
         if (isNaN(start)) start = Date.now();
         every(1000, function () {
-          var left = Math.max(0, Math.ceil(w.running ? w.durationSeconds - (Date.now() - start) / 1000 : w.durationSeconds));
+          var left = Math.max(0, Math.ceil(w.running ? w.durationSeconds - (clock() - start) / 1000 : w.durationSeconds));
           var h = Math.floor(left / 3600), m = Math.floor(left / 60) % 60, s = left % 60;
           main.textContent = (h ? h + ":" : "") + (m < 10 ? "0" : "") + m + ":" + (s < 10 ? "0" : "") + s;
         });
@@ -127,12 +126,13 @@
     function source(sc) {
       if (sc.url) media("iframe", sc.url).allow = "autoplay; fullscreen";
       else if (sc.slides && sc.slides.length) {
-        var img = media("img"), n = -1;
-        every(Math.max(0.2, sc.intervalSec || 3) * 1000, function () {
-          if (n + 1 < sc.slides.length) n++;
-          else if (sc.loop) n = 0;
-          else return;
-          img.src = "/media/" + encodeURIComponent(item.id) + "/slides/" + n;
+        var img = media("img"), shownSlide = -1;
+        every(200, function () {
+          var n = root.SyncUtils.slideAt(sc.slides.length, sc.intervalSec, sc.loop, position());
+          if (n === shownSlide) return;
+          shownSlide = n;
+          // A slide given only by its address shows that address.
+          img.src = sc.slides[n].path ? "/media/" + encodeURIComponent(item.id) + "/slides/" + n : sc.slides[n].url;
         });
       } else {
         var label = textBox(sc.deviceName || sc.sourceId);

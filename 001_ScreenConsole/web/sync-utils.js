@@ -8,6 +8,12 @@
       var offset = +offsetSec || 0;
       return paused || !(startedAt > 0) ? offset : offset + Math.max(0, now - startedAt) / 1000;
     },
+    // The slide shown `positionSec` into a show of `count` slides, each `intervalSec` long (at
+    // least 0.2 s, 3 s when unset); without loop the last one stays.
+    slideAt: function (count, intervalSec, loop, positionSec) {
+      var n = Math.floor(positionSec / Math.max(0.2, +intervalSec || 3));
+      return loop ? n % count : Math.min(n, count - 1);
+    },
     // The sequence of step indices one chase cycle walks through.
     stepOrder: function (n, direction) {
       var forward = [], i;

@@ -5,7 +5,8 @@
  * refuses to create an environment, so the console's windows show their failure text.
  * It also stands in for user32's BeginPaint/EndPaint, which the WinForms WebView2 control calls on
  * every paint and Mono does not have; without them the first paint of an output window ends the
- * process. They paint nothing, so Mono keeps asking that control to paint while it is on screen.
+ * process. They paint and validate nothing, so Mono would keep asking that control to paint; the
+ * console hides the control once its failure text is shown.
  * Built by ScreenConsole.csproj into libWebView2Loader.so beside the exe, where Mono finds it, and
  * Microsoft.Web.WebView2.WinForms.dll.config maps user32.dll to it.
  */

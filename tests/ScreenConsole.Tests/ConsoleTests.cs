@@ -175,18 +175,28 @@ namespace ScreenConsole.Tests
         {
             using (ControllerForm form = TestHost.NewForm())
             {
-                TestHost.Command(form, "{\"action\":\"update-state\",\"state\":{\"library\":[{\"id\":\"a\",\"kind\":\"color\"},{\"id\":\"b\",\"kind\":\"text\"}],"
-                    + "\"scenes\":[{\"id\":\"s1\",\"mediaId\":\"a\",\"follow\":{\"targetSceneId\":\"s2\",\"delayMs\":150}},{\"id\":\"s2\",\"mediaId\":\"b\"}]}}");
+                string project = "{\"library\":[{\"id\":\"a\",\"kind\":\"color\"},{\"id\":\"b\",\"kind\":\"text\"}],\"transition\":{\"kind\":\"fade\",\"durationMs\":1200},"
+                    + "\"scenes\":[{\"id\":\"s1\",\"mediaId\":\"a\",\"follow\":{\"targetSceneId\":\"s2\",\"delayMs\":150,\"transition\":\"cut\",\"transitionMs\":300}},{\"id\":\"s2\",\"mediaId\":\"b\"}]";
+                TestHost.Command(form, "{\"action\":\"update-state\",\"state\":" + project + "}}");
                 TestHost.Command(form, "{\"action\":\"go-live\",\"sceneId\":\"s1\"}");
                 Assert.Equal("a", form.State.programMediaId);
-                Stopwatch clock = Stopwatch.StartNew();
-                while (form.State.currentSceneId != "s2" && clock.ElapsedMilliseconds < 5000)
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(20);
-                }
+                Wait(5000, () => form.State.currentSceneId == "s2");
                 Assert.Equal("s2", form.State.currentSceneId);
                 Assert.Equal("b", form.State.programMediaId);
+                // The follow-up changes the outputs with its own transition, a go-live by hand with the project's.
+                Assert.Equal("cut 300", LiveTransition(form));
+                // An edit sent from a page that still shows s1 live does not take s1 live again.
+                TestHost.Command(form, "{\"action\":\"update-state\",\"state\":" + project + ",\"currentSceneId\":\"s1\",\"programMediaId\":\"a\"}}");
+                Assert.Equal("s2", form.State.currentSceneId);
+                Assert.Equal("b", form.State.programMediaId);
+                // Opening a project stops the follow-up of the one before.
+                string path = Path.Combine(TestHost.NewFolder(), "follow.scproj");
+                TestHost.Command(form, "{\"action\":\"go-live\",\"sceneId\":\"s1\"}");
+                Assert.Equal("fade 1200", LiveTransition(form));
+                TestHost.Command(form, "{\"action\":\"save-project-as\",\"path\":" + JsonUtil.Serialize(path) + "}");
+                TestHost.Command(form, "{\"action\":\"open-project\",\"path\":" + JsonUtil.Serialize(path) + "}");
+                Wait(400, () => false);
+                Assert.Equal("s1", form.State.currentSceneId);
                 Assert.Contains("找不到场景", TestHost.Command(form, "{\"action\":\"go-live\",\"sceneId\":\"nope\"}"));
 
                 TestHost.Command(form, "{\"action\":\"blackout\",\"value\":true}");
@@ -194,7 +204,35 @@ namespace ScreenConsole.Tests
                 string status = TestHost.Http(form.BaseUrl, "GET", "/api/status");
                 Assert.Contains("\"blackout\":true", status);
                 Assert.Contains("\"outputPaused\":true", status);
-                Assert.Contains("\"currentSceneId\":\"s2\"", status);
+                Assert.Contains("\"currentSceneId\":\"s1\"", status);
+            }
+        }
+
+        [Fact]
+        public void LivePlaybackStartsOnOneStampAndHoldsWhilePaused()
+        {
+            using (ControllerForm form = TestHost.NewForm())
+            {
+                TestHost.Command(form, "{\"action\":\"update-state\",\"state\":{\"library\":[{\"id\":\"v\",\"kind\":\"video\"}],"
+                    + "\"outputLayouts\":[{\"screenId\":\"S1\",\"template\":\"columns-2\",\"zoneLayers\":[[{\"id\":\"l1\",\"mediaId\":\"v\",\"startSec\":2}],[{\"id\":\"l2\",\"mediaId\":\"v\"}]]}]}}");
+                TestHost.Command(form, "{\"action\":\"go-live\",\"mediaId\":\"v\"}");
+                ZoneLayerState first = form.State.outputLayouts[0].zoneLayers[0][0], second = form.State.outputLayouts[0].zoneLayers[1][0];
+                MediaItem program = form.State.library[0];
+                Assert.True(first.playbackStartedAt > 0);
+                Assert.Equal(first.playbackStartedAt, second.playbackStartedAt);
+                Assert.Equal(first.playbackStartedAt, program.playbackStartedAt);
+                Assert.Equal(2, first.playbackOffsetSec);
+                Thread.Sleep(300);
+                TestHost.Command(form, "{\"action\":\"pause-outputs\",\"value\":true}");
+                Assert.True(second.playbackPaused);
+                Assert.InRange(second.playbackOffsetSec, 0.25, 2);
+                Assert.InRange(first.playbackOffsetSec - second.playbackOffsetSec, 1.999, 2.001);
+                double held = program.playbackOffsetSec;
+                long started = program.playbackStartedAt;
+                TestHost.Command(form, "{\"action\":\"pause-outputs\",\"value\":false}");
+                Assert.False(program.playbackPaused);
+                Assert.Equal(held, program.playbackOffsetSec);
+                Assert.True(program.playbackStartedAt > started);
             }
         }
 
@@ -203,7 +241,10 @@ namespace ScreenConsole.Tests
         {
             using (ControllerForm form = TestHost.NewForm())
             {
-                TestHost.Command(form, "{\"action\":\"update-state\",\"state\":{\"outputLayouts\":[{\"screenId\":\"S1\",\"template\":\"columns-2\"}]}}");
+                // A live scene whose own layouts are empty leaves the project's live, as on the output page.
+                TestHost.Command(form, "{\"action\":\"update-state\",\"state\":{\"outputLayouts\":[{\"screenId\":\"S1\",\"template\":\"columns-2\"}],"
+                    + "\"scenes\":[{\"id\":\"s1\",\"outputLayouts\":[]}]}}");
+                TestHost.Command(form, "{\"action\":\"go-live\",\"sceneId\":\"s1\"}");
                 Func<string, string> move = delegate(string token)
                 {
                     return form.HandleMessage("{\"type\":\"panel-position\",\"captureToken\":\"" + token
@@ -250,6 +291,26 @@ namespace ScreenConsole.Tests
                 Assert.InRange(Convert.ToInt32(pushed["intervalMs"]), 480, 520);
                 form.CloseOutputs();
             }
+        }
+
+        // Runs the form's timers for up to ms, or until done.
+        private static void Wait(int ms, Func<bool> done)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (!done() && clock.ElapsedMilliseconds < ms)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        // The transition the outputs are told to use for what went live last.
+        private static string LiveTransition(ControllerForm form)
+        {
+            string init = TestHost.Http(form.BaseUrl, "GET", "/api/host-init");
+            Dictionary<string, object> body = JsonUtil.Deserialize<Dictionary<string, object>>(init.Substring(init.IndexOf("\r\n\r\n") + 4));
+            Dictionary<string, object> transition = (Dictionary<string, object>)body["transition"];
+            return transition["kind"] + " " + transition["durationMs"];
         }
 
         // What the first output still holds to post once its page is ready, less the state pushes.

@@ -49,3 +49,14 @@ test("a scene keeps its own copy of the layouts", () => {
   state.outputLayouts[0].zoneLayers[0].push({ mediaId: "m1" });
   assert.deepStrictEqual(scene.outputLayouts[0].zoneLayers, [[]]);
 });
+
+test("a restarted layer restarts its sync group on every screen and scene with one stamp", () => {
+  const a = { startSec: 2, syncGroup: "g" }, b = { startSec: 0, syncGroup: "g" }, c = { startSec: 0, syncGroup: "", playbackStartedAt: 5 };
+  const state = { outputLayouts: [{ zoneLayers: [[a], [c]] }], scenes: [{ outputLayouts: null }, { outputLayouts: [{ zoneLayers: [[b]] }] }] };
+  app.restartLayer(state, a, 1000, false);
+  assert.deepStrictEqual([a, b].map(l => [l.playbackStartedAt, l.playbackOffsetSec, l.playbackPaused]), [[1000, 2, false], [1000, 0, false]]);
+  assert.strictEqual(c.playbackStartedAt, 5);
+  // a layer outside any group restarts alone
+  app.restartLayer(state, c, 2000, true);
+  assert.deepStrictEqual([a.playbackStartedAt, c.playbackStartedAt, c.playbackPaused], [1000, 2000, true]);
+});

@@ -25,3 +25,9 @@ test("step due at a time: own durations, gaps, cycling", () => {
   assert.deepStrictEqual(S.stepAt(d, 50, 2 * 500 + 160), { index: 1, gap: false, cycle: 2 });
   assert.deepStrictEqual(S.stepAt(d, 0, -50), { index: 1, gap: false, cycle: -1 });
 });
+
+test("slide due at a position: loops, or stays on the last", () => {
+  assert.strictEqual(S.slideAt(3, 2, true, 7), 0);
+  assert.strictEqual(S.slideAt(3, 2, false, 7), 2);
+  assert.strictEqual(S.slideAt(3, 0, false, 3.5), 1);
+});
