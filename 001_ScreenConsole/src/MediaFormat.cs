@@ -111,6 +111,8 @@ internal static class MediaFormats {
             return true;
         } catch (ArgumentException) {
         } catch (System.Runtime.InteropServices.ExternalException) {
+        } catch (OutOfMemoryException) {
+            // GDI+ reports a compression or layout it cannot decode as out of memory.
         }
         // A decode or save failure falls through to FFmpeg instead of failing the whole
         // preparation.

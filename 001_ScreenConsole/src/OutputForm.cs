@@ -155,8 +155,13 @@ internal sealed class OutputForm : Form {
             while (pending.Count > 50) pending.Dequeue();
             return;
         }
-        try { view.CoreWebView2.PostWebMessageAsJson(json); }
-        catch { pending.Enqueue(json); }
+        // Anything left queued by an earlier failed post goes first, so no message is lost or
+        // overtaken; a failed post keeps its message queued under the same cap.
+        try { FlushPending(); view.CoreWebView2.PostWebMessageAsJson(json); }
+        catch {
+            pending.Enqueue(json);
+            while (pending.Count > 50) pending.Dequeue();
+        }
     }
 
     internal void SetAlwaysOnTop(bool value) {
@@ -181,7 +186,10 @@ internal sealed class OutputForm : Form {
     }
 
     private void FlushPending() {
-        while (ready && view.CoreWebView2 != null && pending.Count > 0) view.CoreWebView2.PostWebMessageAsJson(pending.Dequeue());
+        while (ready && view.CoreWebView2 != null && pending.Count > 0) {
+            view.CoreWebView2.PostWebMessageAsJson(pending.Peek());
+            pending.Dequeue();
+        }
     }
 
     private void ShowFailure(string message) {

@@ -158,14 +158,18 @@ namespace ScreenConsole.Tests
             string odd = Path.Combine(folder, "notes.xyz");
             File.WriteAllBytes(image, new byte[] { 1, 2, 3 });
             File.WriteAllText(odd, "?");
+            // A TIFF that GDI+ cannot decode goes on to FFmpeg, which this machine does not have.
+            string tiff = Path.Combine(folder, "scan.tif");
+            File.WriteAllBytes(tiff, new byte[] { 0x49, 0x49, 0x2A, 0, 8, 0, 0, 0, 1, 2, 3, 4 });
             using (ControllerForm form = TestHost.NewForm())
             {
-                string answer = JsonUtil.Serialize(form.ImportMedia(new[] { odd, image }));
+                string answer = JsonUtil.Serialize(form.ImportMedia(new[] { odd, image, tiff }));
                 MediaItem item = Assert.Single(form.State.library);
                 Assert.Equal("image", item.kind);
                 Assert.Equal("/media/" + item.id, item.url);
                 Assert.Contains("notes.xyz", answer);
                 Assert.Contains("不支持的文件格式", answer);
+                Assert.Contains("scan.tif\",\"error\":\"此格式需要带 libx264 的 FFmpeg", answer);
                 Assert.StartsWith("HTTP/1.1 200", TestHost.Http(form.BaseUrl, "GET", item.url));
             }
         }
