@@ -1,7 +1,7 @@
-// Rules of the control page (001_ScreenConsole/web/app.js) that decide what it sends the host.
+// Rules of the control page (ScreenConsole/web/app.js) that decide what it sends the host.
 const test = require("node:test");
 const assert = require("node:assert");
-const app = require("../../001_ScreenConsole/web/app.js");
+const app = require("../../ScreenConsole/web/app.js");
 
 test("zone grid mirrors the host's template rules", () => {
   assert.deepStrictEqual(app.grid({ template: "grid-4", columns: 7, rows: 7 }), { columns: 2, rows: 2 });

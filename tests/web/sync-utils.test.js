@@ -1,6 +1,6 @@
 const test = require("node:test");
 const assert = require("node:assert");
-const S = require("../../001_ScreenConsole/web/sync-utils.js");
+const S = require("../../ScreenConsole/web/sync-utils.js");
 
 test("position runs from the start time, stays at the offset when paused or not started", () => {
   assert.strictEqual(S.position(1000, 2, false, 4000), 5);
