@@ -24,14 +24,12 @@ namespace ScreenConsole
     {
         internal static string Serialize(object value)
         {
-            var serializer = CreateSerializer();
-            return serializer.Serialize(value);
+            return CreateSerializer().Serialize(value);
         }
 
         internal static T Deserialize<T>(string json)
         {
-            var serializer = CreateSerializer();
-            return serializer.Deserialize<T>(json);
+            return CreateSerializer().Deserialize<T>(json);
         }
 
         /// <summary>
@@ -40,8 +38,7 @@ namespace ScreenConsole
         /// </summary>
         internal static object DeserializeObject(string json)
         {
-            var serializer = CreateSerializer();
-            return serializer.DeserializeObject(json);
+            return CreateSerializer().DeserializeObject(json);
         }
 
         /// <summary>
@@ -546,9 +543,8 @@ namespace ScreenConsole
             double total = 0;
             if (valid)
             {
-                foreach (var value in source)
+                foreach (var number in source)
                 {
-                    var number = (double)value;
                     if (double.IsNaN(number) || double.IsInfinity(number) || number <= 0) { valid = false; break; }
                     ratios.Add(number);
                     total += number;

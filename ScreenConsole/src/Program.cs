@@ -149,7 +149,7 @@ namespace ScreenConsole
         {
             DiagnosticsReport report = new DiagnosticsReport();
             report.ok = true;
-            report.version = "26.12.06.03";
+            report.version = ControllerForm.Version;
             report.timestamp = DateTime.Now.ToString("o");
             report.baseDirectory = AppPaths.BaseDirectory;
             LocalServer diagnosticsServer = null;

@@ -58,10 +58,10 @@ namespace ScreenConsole
         {
             BytesReceived = bytesReceived;
             TotalBytes = totalBytes;
-            // The cast to double keeps the fraction: 750 of 1000 gives 75, while 1200 of 1000 is
+            // Multiplying by 100d keeps the fraction: 750 of 1000 gives 75, while 1200 of 1000 is
             // capped at 100; a total of zero or less yields 0 instead of dividing by zero.
             Percentage = totalBytes > 0L
-                ? Math.Min(100d, (double)bytesReceived * 100d / totalBytes)
+                ? Math.Min(100d, bytesReceived * 100d / totalBytes)
                 : 0d;
         }
         internal long BytesReceived { get; private set; }
